@@ -355,8 +355,8 @@ public static class Shop
         {
             int w = item.creditsWorth;
             // The price picks the rarity: below 30 is 일반, below 80 is 고급, below 200 is 희귀, below
-            // 400 is 환상, and anything else is 전설. A 150-credit item is therefore 희귀.
-            var rar = w < 30 ? Rarity.일반 : w < 80 ? Rarity.고급 : w < 200 ? Rarity.희귀 : w < 400 ? Rarity.환상 : Rarity.전설;
+            // 400 is 서사, and anything else is 전설. A 150-credit item is therefore 희귀.
+            var rar = w < 30 ? Rarity.일반 : w < 80 ? Rarity.고급 : w < 200 ? Rarity.희귀 : w < 400 ? Rarity.서사 : Rarity.전설;
             Plugin.All.Add(new Card { Id = "i_" + item.itemName, Category = "보급", Rarity = rar, Stack = true, MaxStack = 3,
                 Name = "보급: " + item.itemName, Desc = string.Format("함선에 {0} 1개 지급 (가격 {1})", item.itemName, w), GiveItems = new[] { item.itemName } });
         }

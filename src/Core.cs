@@ -372,7 +372,7 @@ namespace RENLELIO.Gift
             Owned.Clear(); UnlockedMoons.Clear();
             SkipNextCurse = false; BailoutUsed = false; Rerolls = StartRerolls;
             Moons.Apply(); Save();
-            Net.SendState();
+            Net.SendState(null);
         }
     }
 }
