@@ -257,7 +257,7 @@ namespace UnityEngine
 
         public static void Run(float seconds)
         {
-            for (float t = 0; t < seconds; t += Time.deltaTime) Frame();
+            for (int n = Mathf.CeilToInt(seconds / Time.deltaTime - 0.001f); n > 0; n--) Frame();
         }
 
         /// <summary>Drops every object and coroutine: a new scene.</summary>
