@@ -102,6 +102,7 @@ while ((line = Console.ReadLine()) != null)
         case "screen": Screen(); continue;
         case "lever": w.Round.StartGame(); break;
         case "click":
+            if (int.Parse(a[1]) >= Buttons().Count) { Console.WriteLine("no such button"); continue; }
             var b = Buttons()[int.Parse(a[1])].rect;
             GUI.Click(b.x + b.width / 2, b.y + b.height / 2);
             break;
