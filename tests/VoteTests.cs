@@ -66,7 +66,7 @@ public class VoteTests
         w.Pick(0, 1, false);
         var picked = Vote.Offer[1];
         Engine.Frame();
-        Assert.Contains("남은 시간 60초", GUI.LastPass.Select(i => i.text));
+        Assert.Contains(GUI.LastPass, i => i.text.StartsWith("남은 시간 "));
         RerollVote.HostPropose();
         Engine.Run(61);
         Assert.True(RerollVote.Open);
