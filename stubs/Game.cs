@@ -136,9 +136,10 @@ public class Terminal : NetworkBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void LoadNewNodeIfAffordable(TerminalNode node)
     {
-        if (node.buyItemIndex >= 0 && groupCredits >= buyableItemsList[node.buyItemIndex].creditsWorth)
+        int price = node.buyItemIndex >= 0 ? buyableItemsList[node.buyItemIndex].creditsWorth : 0;
+        if (node.buyItemIndex >= 0 && groupCredits >= price)
         {
-            groupCredits -= buyableItemsList[node.buyItemIndex].creditsWorth;
+            groupCredits -= price;
             orderedItemsFromTerminal.Add(node.buyItemIndex);
             numberOfItemsInDropship = orderedItemsFromTerminal.Count;
         }
@@ -276,14 +277,17 @@ public class EnemyAI : NetworkBehaviour
     /// <summary>A living player within range (nothing blocks sight here), or null.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public PlayerControllerB CheckLineOfSightForPlayer(float width = 45f, int range = 60, int proximityAwareness = -1) =>
-        StartOfRound.Instance.allPlayerScripts.FirstOrDefault(p => p.isPlayerControlled && !p.isPlayerDead
-            && Vector3.Distance(p.transform.position, transform.position) <= range);
+        InSight(range).FirstOrDefault();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public PlayerControllerB CheckLineOfSightForClosestPlayer(float width = 45f, int range = 60, int proximityAwareness = -1, float bufferDistance = 0f) =>
+        InSight(range).FirstOrDefault();
+
+    /// <summary>Living players within range, closest first.</summary>
+    IEnumerable<PlayerControllerB> InSight(int range) =>
         StartOfRound.Instance.allPlayerScripts.Where(p => p.isPlayerControlled && !p.isPlayerDead
             && Vector3.Distance(p.transform.position, transform.position) <= range)
-            .OrderBy(p => Vector3.Distance(p.transform.position, transform.position)).FirstOrDefault();
+            .OrderBy(p => Vector3.Distance(p.transform.position, transform.position));
 }
 
 public class PufferAI : EnemyAI { }

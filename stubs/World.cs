@@ -86,7 +86,7 @@ public class World : IDisposable
 
         var store = new[] { MakeItem("Walkie-talkie", 12), MakeItem("Flashlight", 15), MakeItem("Pro-flashlight", 25),
             MakeItem<Shovel>("Shovel", 30), MakeItem("Boombox", 60), MakeItem("Clipboard", 0) };
-        foreach (var i in store.Where(i => i.itemName.Contains("flashlight") || i.itemName.Contains("Flashlight")))
+        foreach (var i in store.Where(i => i.itemName.ToLower().Contains("flashlight")))
             i.spawnPrefab.GetComponent<GrabbableObject>().insertedBattery = new Battery();
         Terminal = Make<Terminal>("Terminal");
         Terminal.buyableItemsList = store;
