@@ -102,8 +102,10 @@ while ((line = Console.ReadLine()) != null)
         case "screen": Screen(); continue;
         case "lever": w.Round.StartGame(); break;
         case "click":
-            if (int.Parse(a[1]) >= Buttons().Count) { Console.WriteLine("no such button"); continue; }
-            var b = Buttons()[int.Parse(a[1])].rect;
+            var buttons = Buttons();
+            int n = int.Parse(a[1]);
+            if (n >= buttons.Count) { Console.WriteLine("no such button"); continue; }
+            var b = buttons[n].rect;
             GUI.Click(b.x + b.width / 2, b.y + b.height / 2);
             break;
         case "wait": Engine.Run(float.Parse(a[1], System.Globalization.CultureInfo.InvariantCulture)); break;

@@ -18,8 +18,7 @@ namespace UnityEngine
         /// <summary>Every live game object, in creation order.</summary>
         internal static readonly List<GameObject> Live = new List<GameObject>();
 
-        public static T FindObjectOfType<T>() where T : Object =>
-            Live.SelectMany(g => g.components).OfType<T>().FirstOrDefault();
+        public static T FindObjectOfType<T>() where T : Object => Engine.FindAll<T>().FirstOrDefault();
 
         public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation, Transform parent)
         {
@@ -258,12 +257,6 @@ namespace UnityEngine
         public static void Run(float seconds)
         {
             for (int n = Mathf.CeilToInt(seconds / Time.deltaTime - 0.001f); n > 0; n--) Frame();
-        }
-
-        /// <summary>Drops every object and coroutine: a new scene.</summary>
-        public static void Clear()
-        {
-            Object.Live.Clear(); Routines.Clear();
         }
 
         public static IEnumerable<T> FindAll<T>() => Object.Live.SelectMany(g => g.components).OfType<T>();
