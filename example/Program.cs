@@ -122,7 +122,7 @@ while ((line = Console.ReadLine()) != null)
         case "quota": w.Time.SetNewProfitQuota(); break;
         case "fire": w.Round.FirePlayersAfterDeadlineClientRpc(new int[4], false); break;
         case "hurt": w.Local.DamagePlayer(int.Parse(a[1]), true, true, a.Length > 2 && a[2] == "fall" ? CauseOfDeath.Gravity : CauseOfDeath.Unknown); break;
-        case "type": Type(line.Trim().Substring(5)); break;
+        case "type": Type(string.Join(" ", a.Skip(1))); break;
         case "buy":
             w.Terminal.LoadNewNodeIfAffordable(new TerminalNode { buyItemIndex = int.Parse(a[1]) });
             Console.WriteLine("screen: " + w.Terminal.screenText.text.Trim().Replace("\n", " / "));
