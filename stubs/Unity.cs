@@ -233,8 +233,7 @@ namespace UnityEngine
             catch (TargetInvocationException e) { throw e.InnerException; }
         }
 
-        static IEnumerable<MonoBehaviour> Behaviours() =>
-            Object.Live.ToList().SelectMany(g => g.components.ToList()).OfType<MonoBehaviour>();
+        static List<MonoBehaviour> Behaviours() => FindAll<MonoBehaviour>().ToList();
 
         public static void Frame()
         {
