@@ -8,11 +8,8 @@ namespace Mirage.Voice { public class Speaker : MonoBehaviour { } }
 
 public class PerkTests
 {
-    static GrabbableObject Spawn(World w, int store)
-    {
-        var g = Object.Instantiate(w.Terminal.buyableItemsList[store].spawnPrefab, new Vector3(), Quaternion.identity, null);
-        return g.GetComponent<GrabbableObject>();
-    }
+    static GrabbableObject Spawn(Item item) =>
+        Object.Instantiate(item.spawnPrefab, new Vector3(), Quaternion.identity, null).GetComponent<GrabbableObject>();
 
     [Fact]
     public void SpeedJumpAndClimbScaleFromTheFirstBaseWithAFloor()
@@ -94,7 +91,7 @@ public class PerkTests
     {
         using var w = Game.Start();
         Game.Own("f_bat5");
-        var lamp = Spawn(w, 1);
+        var lamp = Spawn(w.Terminal.buyableItemsList[1]);
         Engine.Run(1f);
         Assert.Equal(1f, lamp.insertedBattery.charge);
         lamp.isBeingUsed = true;
@@ -110,10 +107,10 @@ public class PerkTests
         var near = w.SpawnEnemy<PufferAI>("Puffer", new Vector3(1, 0, 0));
         near.gameObject.AddComponent<Collider>();
         var far = w.SpawnEnemy<PufferAI>("Puffer", new Vector3(5, 0, 0));
-        w.Local.currentlyHeldObjectServer = Spawn(w, 0);
+        w.Local.currentlyHeldObjectServer = Spawn(w.Terminal.buyableItemsList[0]);
         w.Local.DiscardHeldObject();
         Assert.Equal((2, 3), (near.enemyHP, far.enemyHP));
-        var dropped = Spawn(w, 0);
+        var dropped = Spawn(w.Terminal.buyableItemsList[0]);
         dropped.OnHitGround();
         Assert.Equal(2, near.enemyHP);
     }
@@ -122,9 +119,8 @@ public class PerkTests
     public void WeaponForceIsAddedOnceToEachWeaponsFirstBase()
     {
         using var w = Game.Start();
-        var shovel = (Shovel)Spawn(w, 3);
-        var knife = Object.Instantiate(w.Round.allItemsList.itemsList.First(i => i.itemName == "Kitchen knife").spawnPrefab,
-            new Vector3(), Quaternion.identity, null).GetComponent<KnifeItem>();
+        var shovel = (Shovel)Spawn(w.Terminal.buyableItemsList[3]);
+        var knife = (KnifeItem)Spawn(w.Round.allItemsList.itemsList.First(i => i.itemName == "Kitchen knife"));
         Game.Own("f_shv5"); Game.Own("f_knf3");
         shovel.HitShovel(); shovel.HitShovel(); knife.HitKnife();
         Assert.Equal((4, 3), (shovel.shovelHitForce, knife.knifeHitForce));

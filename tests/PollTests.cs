@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using LethalLevelLoader;
 using RENLELIO.Gift;
@@ -7,8 +6,6 @@ using Xunit;
 
 public class PollTests
 {
-    static string SaveText => File.ReadAllText(GameNetworkManager.Instance.currentSaveFileName);
-
     [Fact]
     public void ARerollPassedByATieSpendsARerollAndRedrawsThePage()
     {
@@ -22,7 +19,7 @@ public class PollTests
         w.Send("RrBallot", 1, false);
         Assert.False(RerollVote.Open);
         Assert.Equal(0, Plugin.Rerolls);
-        Assert.Contains("RalmeNo_Rerolls=0", SaveText);
+        Assert.Contains("RalmeNo_Rerolls=0", Game.SaveText);
         Assert.Equal(Phase.Boon, Vote.Page);
         Assert.NotSame(first, Vote.Offer);
     }
@@ -88,7 +85,7 @@ public class PollTests
             w.Pick(0, 1);
             Assert.Null(Vote.Offer);
             Assert.Equal(new[] { moon }, Plugin.UnlockedMoons);
-            Assert.Contains("RalmeNo_Moons=" + moon, SaveText);
+            Assert.Contains("RalmeNo_Moons=" + moon, Game.SaveText);
         }
         using (var w = Game.Start(save: save))
         {
@@ -123,7 +120,7 @@ public class PollTests
         Assert.True(Plugin.SkipNextCurse && Plugin.BailoutUsed);
         Assert.Equal((0, 3, 200), (w.Time.quotaFulfilled, w.Time.daysUntilDeadline, w.Time.profitQuota));
         Assert.StartsWith("구제 승인", w.Hud.lastTip);
-        Assert.Contains("RalmeNo_Bailout=True", SaveText);
+        Assert.Contains("RalmeNo_Bailout=True", Game.SaveText);
         w.Round.FirePlayersAfterDeadlineClientRpc(new int[4], false);
         Assert.Null(Vote.Offer);
         Assert.Empty(Plugin.Owned);

@@ -36,6 +36,8 @@ static class Game
         return w;
     }
 
+    public static string SaveText => File.ReadAllText(GameNetworkManager.Instance.currentSaveFileName);
+
     public static string NewSave() => Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".es3");
 
     public static string Save(params string[] lines)

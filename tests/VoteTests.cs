@@ -29,7 +29,7 @@ public class VoteTests
         Assert.Null(Vote.Offer);
         Assert.True(w.Landed());
         Assert.Equal(Terminal.StartCredits + boon.Credits - 25, w.Terminal.groupCredits);
-        Assert.Contains(boon.Id + "," + curse.Id, File.ReadAllText(GameNetworkManager.Instance.currentSaveFileName));
+        Assert.Contains(boon.Id + "," + curse.Id, Game.SaveText);
     }
 
     [Fact]
@@ -142,7 +142,7 @@ public class VoteTests
         Assert.Single(Engine.FindAll<Shovel>(), s => s.isInShipRoom && s.GetComponent<Unity.Netcode.NetworkObject>().IsSpawned);
         Assert.Equal(2, w.Terminal.numberOfItemsInDropship);
         Assert.Equal(122, w.Time.profitQuota);
-        Assert.Contains("RalmeNo_Ids=f_csh1,b_gshovel,f_sup2,f_quo3", File.ReadAllText(GameNetworkManager.Instance.currentSaveFileName));
+        Assert.Contains("RalmeNo_Ids=f_csh1,b_gshovel,f_sup2,f_quo3", Game.SaveText);
     }
 
     [Fact]
