@@ -176,14 +176,14 @@ namespace RENLELIO.Gift
         /// </summary>
         static int sumVersion = -1;
         /// <summary>
-        /// Caches each total by delegate instance until the version changes. The version is the
-        /// owned count times 397 plus the hash of the last owned card, so adding or removing a card
-        /// usually resets it. A lambda written at the call site may be a new delegate on each call,
-        /// and then it never hits the cache.
+        /// Caches each total by delegate instance until the version changes. The version hashes
+        /// the owned count and every owned card in order, so adding, removing or replacing a card
+        /// resets it. A lambda written at the call site may be a new delegate on each call, and
+        /// then it never hits the cache.
         /// </summary>
         public static float Sum(Func<Card,float> f)
         {
-            int v = Owned.Count * 397 + (Owned.Count > 0 ? Owned[Owned.Count-1].GetHashCode() : 0);
+            int v = Owned.Aggregate(Owned.Count, (h, c) => h * 397 + c.GetHashCode());
             if (v != sumVersion) { sumCache.Clear(); sumVersion = v; }
             if (sumCache.TryGetValue(f, out float cached)) return cached;
             float t = 0; foreach (var c in Owned) t += f(c); sumCache[f] = t; return t;

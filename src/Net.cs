@@ -135,8 +135,8 @@ namespace RENLELIO.Gift
                     // skipped.
                     if (id != NM.LocalClientId) SendState(id);
                 };
-                // A departing client's pick and lock are removed, so it cannot hold the all-done
-                // check open.
+                // A departing client's pick and lock are removed and an open reroll poll is
+                // recounted, so it cannot hold the all-done check or the poll open.
                 NM.OnClientDisconnectCallback += Vote.HostDrop;
             }
         }
@@ -431,6 +431,8 @@ namespace RENLELIO.Gift
         {
             choices.Remove(id); done.Remove(id);
             if (Offer != null) Status();
+            // The proposer's yes, cast again, recounts an open reroll poll without the leaver.
+            if (RerollVote.Open) RerollVote.HostBallot(NetworkManager.Singleton.LocalClientId, true);
         }
 
         static void Status()

@@ -11,12 +11,16 @@ public class PollTests
     {
         using var w = Game.Start();
         w.Join(1, "Bob");
+        w.Join(2, "Cat");
         w.Round.StartGame();
         var first = Vote.Offer;
         RerollVote.HostPropose();
         Assert.True(RerollVote.Open);
-        Assert.Equal((1, 0, 2), (RerollVote.Yes, RerollVote.No, RerollVote.Total));
+        Assert.Equal((1, 0, 3), (RerollVote.Yes, RerollVote.No, RerollVote.Total));
         w.Send("RrBallot", 1, false);
+        Assert.True(RerollVote.Open);
+        // Cat leaves without answering: one against one of those left is a tie.
+        w.Leave(2);
         Assert.False(RerollVote.Open);
         Assert.Equal(0, Plugin.Rerolls);
         Assert.Contains("RalmeNo_Rerolls=0", Game.SaveText);

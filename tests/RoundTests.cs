@@ -2,6 +2,7 @@ using System.Linq;
 using HarmonyLib;
 using LethalLevelLoader;
 using RENLELIO.Gift;
+using UnityEngine;
 using Xunit;
 
 public class RoundTests
@@ -33,5 +34,11 @@ public class RoundTests
         Assert.False(routes["Cinder"].IsRouteHidden || routes["Cinder"].IsRouteLocked);
         Assert.True(routes["Dune"].IsRouteHidden && routes["Dune"].IsRouteLocked);
         Assert.False(routes["Aurora"].IsRouteHidden);
+        Assert.Equal(4.6f * 1.06f, w.Local.movementSpeed, 3);
+
+        // Another save of as many cards, ending in the same card: its own totals, not the last save's.
+        w.Dispose();
+        using var other = Game.Start(save: Game.Save("RalmeNo_Ids=f_stm1,f_stm1,b_calm"));
+        Assert.Equal(4.6f, other.Local.movementSpeed, 3);
     }
 }
