@@ -2,7 +2,6 @@ using System.Linq;
 using HarmonyLib;
 using LethalLevelLoader;
 using RENLELIO.Gift;
-using UnityEngine;
 using Xunit;
 
 public class RoundTests
