@@ -21,8 +21,6 @@ using UnityEngine.SceneManagement;
 
 namespace RENLELIO.Gift
 {
-    /// V1… 부스터 팩  |  카드 = 보유 효果 + 저주
-
     public class Card
     {
         /// <summary>
@@ -242,7 +240,7 @@ namespace RENLELIO.Gift
         /// <summary>
         /// Adds the ExtraChoice of every owned card to the base of 3.
         /// </summary>
-        public static int ChoiceCount => 3 + (int)Sum(c=>(float)c.ExtraChoice);
+        public static int ChoiceCount => 3 + (int)Sum(c=>c.ExtraChoice);
         /// <summary>
         /// Rolls a rarity for each slot, then steps down one tier at a time until some tier has an
         /// offerable boon not yet picked. The loop stops as soon as this slot is filled, so a
@@ -368,7 +366,7 @@ namespace RENLELIO.Gift
         /// an empty run before the state is sent out.
         /// </summary>
         public static void ResetRun()
-        {   // 런 종료: 보유 효果를 비우고 저장도 비운다
+        {   // 런 종료: 보유 효과를 비우고 저장도 비운다
             Owned.Clear(); UnlockedMoons.Clear();
             SkipNextCurse = false; BailoutUsed = false; Rerolls = StartRerolls;
             Moons.Apply(); Save();
