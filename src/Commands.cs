@@ -124,10 +124,10 @@ public class VoteUI : MonoBehaviour
     /// </summary>
     private bool mapWasOff;
 
-    private static UnityEngine.Texture2D px;
+    private static Texture2D px;
     static void Fill(Rect r, Color c)
     {
-        if (px == null) { px = new UnityEngine.Texture2D(1, 1); px.SetPixel(0, 0, Color.white); px.Apply(); }
+        if (px == null) { px = new Texture2D(1, 1); px.SetPixel(0, 0, Color.white); px.Apply(); }
         var prev = GUI.color; GUI.color = c; GUI.DrawTexture(r, px); GUI.color = prev;
     }
     static void Frame(Rect r, Color c, float t)
@@ -196,7 +196,7 @@ public class VoteUI : MonoBehaviour
             // Version watermark — top right, clear of the owned cards at the left.
             var wm = new GUIStyle(GUI.skin.label) { fontSize = 13, alignment = TextAnchor.UpperRight };
             wm.normal.textColor = new Color(0.60f, 0.64f, 0.68f);
-            GUI.Label(new Rect(0, 8, Screen.width - 16, 20), "RENLELIO's Lethal Goes Rogue(Like)! V1.0", wm);
+            GUI.Label(new Rect(0, 8, Screen.width - 16, 20), "RENLELIO's Lethal Goes Rogue(Like)! " + Plugin.Version, wm);
         }
 
         // With more than three cards the width shrinks to fit. For example, on a 1920-pixel screen
