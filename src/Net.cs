@@ -267,8 +267,8 @@ namespace RENLELIO.Gift
         public static bool MyDone;
         public static int Done, Total;
         // Who has locked in: choice index -> display names.
-        public static System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<string>> Voters
-            = new System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<string>>();
+        public static Dictionary<int, List<string>> Voters
+            = new Dictionary<int, List<string>>();
         public const float VoteSeconds = 60f;
         /// <summary>
         /// Realtime at which the host should call HostTimeout; float.MaxValue means no deadline is
@@ -280,10 +280,10 @@ namespace RENLELIO.Gift
         /// Host-only tallies. choices holds each client's latest pick, locked or not, and done
         /// holds the clients that locked in.
         /// </summary>
-        static readonly System.Collections.Generic.Dictionary<ulong, int> choices
-            = new System.Collections.Generic.Dictionary<ulong, int>();
-        static readonly System.Collections.Generic.HashSet<ulong> done
-            = new System.Collections.Generic.HashSet<ulong>();
+        static readonly Dictionary<ulong, int> choices
+            = new Dictionary<ulong, int>();
+        static readonly HashSet<ulong> done
+            = new HashSet<ulong>();
 
         /// <summary>
         /// Parses "index:name" pairs joined by '|'. For example, "0:P1|2:P2" gives {0:[P1],
@@ -298,7 +298,7 @@ namespace RENLELIO.Gift
             {
                 int i = pair.IndexOf(':');
                 if (i <= 0 || !int.TryParse(pair.Substring(0, i), out int c)) continue;
-                if (!Voters.TryGetValue(c, out var list)) Voters[c] = list = new System.Collections.Generic.List<string>();
+                if (!Voters.TryGetValue(c, out var list)) Voters[c] = list = new List<string>();
                 list.Add(pair.Substring(i + 1).Replace("|", "").Replace(":", ""));
             }
         }
@@ -331,7 +331,7 @@ namespace RENLELIO.Gift
         /// <summary>
         /// Up to three unowned moon cards, shuffled by sorting on random keys.
         /// </summary>
-        static System.Collections.Generic.List<Card> MakeMoonOffer() =>
+        static List<Card> MakeMoonOffer() =>
             Plugin.All.Where(c => c.Moon != null && !Plugin.Owned.Contains(c))
                 .OrderBy(c => UnityEngine.Random.value).Take(3).ToList();
         public static void HostBeginMoon()
@@ -359,7 +359,7 @@ namespace RENLELIO.Gift
             return true;
         }
 
-        static void Open(System.Collections.Generic.List<Card> o, Phase page, string extra)
+        static void Open(List<Card> o, Phase page, string extra)
         {
             // Clearing the tallies first means no vote from an earlier page carries over,
             // including after a reroll.
@@ -391,7 +391,7 @@ namespace RENLELIO.Gift
             var c = Plugin.PickCurse(true);
             if (c == null || !c.Plague) return false; // nothing at risk
             FireArgs = fireArgs;
-            Open(new System.Collections.Generic.List<Card> { Plugin.ById("x_bail"), Plugin.ById("x_fire") },
+            Open(new List<Card> { Plugin.ById("x_bail"), Plugin.ById("x_fire") },
                  Phase.Bailout, c.Id);
             return true;
         }
