@@ -60,7 +60,7 @@ namespace RENLELIO.Gift
     }
 
     [HarmonyPatch(typeof(StartOfRound), nameof(StartOfRound.OnDestroy))]
-    static class UnregisterPatch
+    static class RoundEndPatch
     {
         static void Prefix()
         {
@@ -317,9 +317,9 @@ namespace RENLELIO.Gift
         static void Gone(EnemyAI __instance) => applied.Remove(__instance);
 
         [HarmonyPatch("CheckLineOfSightForPlayer"), HarmonyPrefix]
-        static void Sight1(ref int range) => range = Mathf.RoundToInt(range * (1f + Plugin.Sum(c => c.EnemySight)));
+        static void Sight(ref int range) => range = Mathf.RoundToInt(range * (1f + Plugin.Sum(c => c.EnemySight)));
         [HarmonyPatch("CheckLineOfSightForClosestPlayer"), HarmonyPrefix]
-        static void Sight2(ref int range) => range = Mathf.RoundToInt(range * (1f + Plugin.Sum(c => c.EnemySight)));
+        static void ClosestSight(ref int range) => range = Mathf.RoundToInt(range * (1f + Plugin.Sum(c => c.EnemySight)));
     }
 
     // ------------------------------------------------------------------

@@ -103,12 +103,12 @@ namespace RENLELIO.Gift
             Landing = false;
 
             // Owned cards' credit losses come out of the group credits on landing.
-            int refund = (int)Plugin.Sum(c => c.CreditLoss);
-            if (refund <= 0) return;
+            int loss = (int)Plugin.Sum(c => c.CreditLoss);
+            if (loss <= 0) return;
             var t = UnityEngine.Object.FindObjectOfType<Terminal>();
             if (t == null) return;
             // Credits are clamped at zero and then synced through the terminal's RPC.
-            t.groupCredits = UnityEngine.Mathf.Max(0, t.groupCredits - refund);
+            t.groupCredits = UnityEngine.Mathf.Max(0, t.groupCredits - loss);
             t.SyncGroupCreditsServerRpc(t.groupCredits, t.numberOfItemsInDropship);
         }
     }
