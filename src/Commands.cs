@@ -284,7 +284,6 @@ public class VoteUI : MonoBehaviour
         // Reroll is allowed on every vote page; Bailout has no choice at all.
         if (Plugin.IsHost && Vote.Page != Phase.Bailout)
         {
-            GUI.enabled = Plugin.Rerolls > 0;
             // Proposing is disabled when no rerolls remain or a poll is already open. Non-host
             // players only see the remaining count.
             GUI.enabled = Plugin.Rerolls > 0 && !RerollVote.Open;
